@@ -152,11 +152,7 @@ namespace ReplayLogFileParserCmd
                 // a log named without a folder: the current folder
                 destDir = Directory.GetCurrentDirectory();
             }
-            if (!Directory.Exists(destDir))
-            {
-                Errors.Add(Constants.E_DPM_Text + destDir);
-                return false;
-            }
+            if (!CheckDirExists(destDir)) return false;
             DestDir = destDir;
             return true;
         }
@@ -174,30 +170,35 @@ namespace ReplayLogFileParserCmd
 
         public static bool CheckArgAsInputDir_Batch(string inDir)
         {
-            if (!Directory.Exists(inDir))
-            {
-                Errors.Add(Constants.E_DPM_Text + inDir);
-                return false;
-            }
+            if (!CheckDirExists(inDir)) return false;
             BatchInputDir = inDir;
             return true;
         }
 
         public static bool CheckArgAsOutputDir_Batch(string outDir)
         {
-            if (!Directory.Exists(outDir))
-            {
-                Errors.Add(Constants.E_DPM_Text + outDir);
-                return false;
-            }
+            if (!CheckDirExists(outDir)) return false;
             BatchOutputDir = outDir;
             return true;
         }
 
+        private static bool CheckDirExists(string dir)
+        {
+            if (Directory.Exists(dir)) return true;
+            Errors.Add(Constants.E_DPM_Text + dir);
+            return false;
+        }
+
+        // <dest>/<name><extension>, for the checked destination folder and MAT name
+        private static string OutputPath(string extension)
+        {
+            return Path.Combine(DestDir, MATFileName + extension);
+        }
+
         public static bool GenerateMatAndTxtFiles(bool showProgress, bool showSummary, bool askToOverwrite)
         {
-            string matPath = Path.Combine(DestDir, MATFileName + Constants.MatFileExt);
-            string txtPath = Path.Combine(DestDir, MATFileName + Constants.TxtFileExt);
+            string matPath = OutputPath(Constants.MatFileExt);
+            string txtPath = OutputPath(Constants.TxtFileExt);
 
             if (File.Exists(matPath) && !OverwriteMode)
             {
@@ -276,7 +277,7 @@ namespace ReplayLogFileParserCmd
 
                 if (CheckArgAsFilePath(logs[i]) && CheckArgAsStepSize(stepSize) && CheckArgAsDestDir(outDir) && CheckArgAsFileName(baseName))
                 {
-                    if (!OverwriteMode && File.Exists(Path.Combine(DestDir, MATFileName + Constants.MatFileExt)))
+                    if (!OverwriteMode && File.Exists(OutputPath(Constants.MatFileExt)))
                     {
                         Console.WriteLine(Constants.O_Info + Constants.MATOverwrite + " " + MATFileName + Constants.MatFileExt);
                         skipped++;
