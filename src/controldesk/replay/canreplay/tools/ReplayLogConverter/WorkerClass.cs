@@ -365,7 +365,7 @@ namespace ReplayLogFileParserCmd
                 return false;
             }
             UIntPtr[] dims = { (UIntPtr)ReplayDataRows, (UIntPtr)frames.Count };
-            IntPtr matVar = Mat_VarCreate("ReplayData", MAT_C_DOUBLE, MAT_T_DOUBLE, 2, dims, data, 0);
+            IntPtr matVar = Mat_VarCreate("ReplayData", MAT_C_DOUBLE, MAT_T_DOUBLE, dims.Length, dims, data, 0);
             bool isWritten = matVar != IntPtr.Zero && Mat_VarWrite(mat, matVar, 0) == 0;
             if (matVar != IntPtr.Zero) Mat_VarFree(matVar);
             Mat_Close(mat);
